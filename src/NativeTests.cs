@@ -38,10 +38,14 @@ namespace RhythmAssist
                 Require(string.Equals(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile, nativeConfig, StringComparison.OrdinalIgnoreCase) &&
                     File.Exists(nativeConfig),
                     "runtime configuration follows actual executable filename", checks);
+                // Mono's AppContext never applies AppContextSwitchOverrides from the .config
+                // file, so this check runs on the .NET Framework only.
+                bool mono = Type.GetType("Mono.Runtime") != null;
                 bool legacyAccessibility;
-                Require(AppContext.TryGetSwitch("Switch.UseLegacyAccessibilityFeatures", out legacyAccessibility) &&
-                    !legacyAccessibility,
-                    "runtime reads accessibility configuration", checks);
+                if (!mono)
+                    Require(AppContext.TryGetSwitch("Switch.UseLegacyAccessibilityFeatures", out legacyAccessibility) &&
+                        !legacyAccessibility,
+                        "runtime reads accessibility configuration", checks);
 
                 string sameRom = Path.Combine(d, "节奏天国 portable.wbfs");
                 Require(ConfigHandler.StoreRomPath(d, sameRom) ==
@@ -91,12 +95,13 @@ namespace RhythmAssist
                 Require(!handler.Load().RecordLogs &&
                     File.Exists(Path.Combine(d, "RhythmAssist.json.bak")),
                     "atomic settings update retains backup", checks);
-                // Broken JSON must surface as ArgumentException; if Load caught it and returned
-                // defaults, the saved settings would be lost without notice.
+                // Broken JSON must surface as ArgumentException (InvalidOperationException under
+                // Mono); if Load caught it and returned defaults, the saved settings would be lost
+                // without notice.
                 File.WriteAllText(Path.Combine(d, "RhythmAssist.json"), "{broken", Encoding.UTF8);
                 bool malformedRejected = false;
                 try { handler.Load(); }
-                catch (ArgumentException) { malformedRejected = true; }
+                catch (Exception e) when (e is ArgumentException || e is InvalidOperationException) { malformedRejected = true; }
                 Require(malformedRejected, "malformed config is not silently reset", checks);
 
                 var commands = new[] {
@@ -158,11 +163,13 @@ namespace RhythmAssist
                             {
                                 checkBoxCount++;
                                 // The checkbox is located by its localized accessible name, so
-                                // this check depends on the Loc text matching.
+                                // this check depends on the Loc text matching. Mono's
+                                // AccessibleObject reports no Name (there is no MSAA), so the Name
+                                // comparison runs on the .NET Framework only.
                                 if (control.AccessibleName == Loc.Get("gui_close_on_game_exit"))
                                     Require(control.AccessibilityObject.Role ==
                                         AccessibleRole.CheckButton &&
-                                        control.AccessibilityObject.Name == control.AccessibleName &&
+                                        (mono || control.AccessibilityObject.Name == control.AccessibleName) &&
                                         !string.IsNullOrEmpty(control.AccessibleDescription),
                                         "exit checkbox exposes native MSAA role name and description", checks);
                             }
