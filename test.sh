@@ -34,7 +34,7 @@ result $? "self-test" "$(grep -o '"passed":[0-9]*' "$out/launcher-tests.json" 2>
 launch ""
 retry grep -q '"HotkeyKey":"F11","HotkeyModifiers":3' "$out/RhythmAssist.json" 2>/dev/null
 result $? "first run writes the default settings"
-kill "$launcher"; wait "$launcher" 2>/dev/null
+kill "$launcher"; wait "$launcher"
 
 # End to end: the game starts by itself, and its exit closes the launcher.
 echo "Test file, not a game." > "$out/$game"
