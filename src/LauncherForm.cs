@@ -19,6 +19,7 @@ sealed class LauncherForm : Form
 
     readonly string _directory;
     readonly LauncherConfig _config;
+    readonly ConfigHandler _handler;
     readonly bool _safeMode;
     readonly TextBox _romPath, _hotkeyKey, _soundDelay;
     readonly CheckBox _closeOnGameExit;
@@ -38,6 +39,7 @@ sealed class LauncherForm : Form
     {
         _directory = directory;
         _config = config;
+        _handler = new ConfigHandler(directory);
         _safeMode = safeMode;
         Text = Loc.Get("gui_title");
         AutoSize = true;
@@ -81,7 +83,7 @@ sealed class LauncherForm : Form
         var box = new CheckBox { Text = Loc.Get(key), AccessibleName = Loc.Get(key), Checked = value, AutoSize = true };
         box.CheckedChanged += (_, _) => {
             store(box.Checked);
-            new ConfigHandler(_directory).Save(_config);
+            _handler.Save(_config);
         };
         layout.Controls.Add(box);
         layout.SetColumnSpan(box, 2);
@@ -100,7 +102,7 @@ sealed class LauncherForm : Form
         using var dialog = new OpenFileDialog();
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
         _config.RomPath = _romPath.Text = ConfigHandler.StoreRomPath(_directory, dialog.FileName);
-        new ConfigHandler(_directory).Save(_config);
+        _handler.Save(_config);
     }
 
     void StartGame()
@@ -140,7 +142,7 @@ sealed class LauncherForm : Form
         // A delay that is not a number becomes NaN, which Hotkey refuses.
         _config.DiagnosticSoundDelaySeconds = double.TryParse(_soundDelay.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out var delay) ? delay : double.NaN;
         try {
-            new ConfigHandler(_directory).Save(_config);
+            _handler.Save(_config);
         } catch (ArgumentException) {
             (_config.RomPath, _config.HotkeyKey, _config.DiagnosticSoundDelaySeconds) = previous;
             MessageBox.Show(this, Loc.Get("gui_config_invalid"), Loc.Get("gui_error_title"), MessageBoxButtons.OK, MessageBoxIcon.Error);
