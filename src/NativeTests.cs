@@ -26,10 +26,10 @@ namespace RhythmAssist
         internal static int Run(string directory)
         {
             var checks = new List<string>();
-            string d = Path.Combine(Path.GetTempPath(),
+            string testDirectory = Path.Combine(Path.GetTempPath(),
                 "RhythmAssist-Test-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(d);
-            string moved = Path.Combine(d, "moved-package");
+            Directory.CreateDirectory(testDirectory);
+            string moved = Path.Combine(testDirectory, "moved-package");
             try
             {
                 string nativeConfig = typeof(Program).Assembly.Location + ".config";
@@ -47,18 +47,18 @@ namespace RhythmAssist
                         !legacyAccessibility,
                         "runtime reads accessibility configuration", checks);
 
-                string sameRom = Path.Combine(d, "节奏天国 portable.wbfs");
-                Require(ConfigHandler.StoreRomPath(d, sameRom) ==
+                string sameRom = Path.Combine(testDirectory, "节奏天国 portable.wbfs");
+                Require(ConfigHandler.StoreRomPath(testDirectory, sameRom) ==
                     Path.GetFileName(sameRom), "colocated ROM keeps portable filename", checks);
-                string outsideRom = Path.Combine(Path.GetDirectoryName(d), "outside.wbfs");
-                Require(ConfigHandler.StoreRomPath(d, outsideRom) ==
+                string outsideRom = Path.Combine(Path.GetDirectoryName(testDirectory), "outside.wbfs");
+                Require(ConfigHandler.StoreRomPath(testDirectory, outsideRom) ==
                     Path.GetFullPath(outsideRom), "external ROM keeps absolute path", checks);
                 // Windows paths ignore case, so an upper-cased directory must still count as
                 // containing the ROM.
-                Require(ConfigHandler.StoreRomPath(d.ToUpperInvariant(), sameRom) ==
+                Require(ConfigHandler.StoreRomPath(testDirectory.ToUpperInvariant(), sameRom) ==
                     Path.GetFileName(sameRom), "portable directory match is case insensitive", checks);
 
-                var handler = new ConfigHandler(d);
+                var handler = new ConfigHandler(testDirectory);
                 var config = handler.Load();
                 Require(!config.AutoStartGame && !config.RecordLogs &&
                     !config.CloseOnGameExit && config.RomPath == "",
@@ -79,7 +79,7 @@ namespace RhythmAssist
                 // The ROM file and config are copied into a different folder; if the stored path
                 // were absolute, the lookup below would still point at the original folder.
                 File.Copy(sameRom, Path.Combine(moved, Path.GetFileName(sameRom)));
-                File.Copy(Path.Combine(d, "RhythmAssist.json"), Path.Combine(moved, "RhythmAssist.json"));
+                File.Copy(Path.Combine(testDirectory, "RhythmAssist.json"), Path.Combine(moved, "RhythmAssist.json"));
                 var movedConfig = new ConfigHandler(moved).Load();
                 Require(File.Exists(Path.Combine(moved, movedConfig.RomPath)),
                     "copied package finds colocated ROM on new path", checks);
@@ -93,12 +93,12 @@ namespace RhythmAssist
                 config.RecordLogs = false;
                 handler.Save(config);
                 Require(!handler.Load().RecordLogs &&
-                    File.Exists(Path.Combine(d, "RhythmAssist.json.bak")),
+                    File.Exists(Path.Combine(testDirectory, "RhythmAssist.json.bak")),
                     "atomic settings update retains backup", checks);
                 // Broken JSON must surface as ArgumentException (InvalidOperationException under
                 // Mono); if Load caught it and returned defaults, the saved settings would be lost
                 // without notice.
-                File.WriteAllText(Path.Combine(d, "RhythmAssist.json"), "{broken", Encoding.UTF8);
+                File.WriteAllText(Path.Combine(testDirectory, "RhythmAssist.json"), "{broken", Encoding.UTF8);
                 bool malformedRejected = false;
                 try { handler.Load(); }
                 catch (Exception e) when (e is ArgumentException || e is InvalidOperationException) { malformedRejected = true; }
@@ -145,7 +145,7 @@ namespace RhythmAssist
                 catch (ArgumentException) { hotkeyRejected = true; }
                 Require(hotkeyRejected, "invalid notification grace is rejected", checks);
 
-                using (var form = new LauncherForm(d, new LauncherConfig(), true))
+                using (var form = new LauncherForm(testDirectory, new LauncherConfig(), true))
                 {
                     // CreateControl builds the handles so that AccessibilityObject reports the
                     // real MSAA role and name.
@@ -183,7 +183,7 @@ namespace RhythmAssist
 
                 // The JSON has no CloseOnGameExit key, so Load must supply false for a missing
                 // field rather than fail.
-                File.WriteAllText(Path.Combine(d, "RhythmAssist.json"),
+                File.WriteAllText(Path.Combine(testDirectory, "RhythmAssist.json"),
                     "{\"RomPath\":\"\",\"HotkeyKey\":\"F11\"," +
                     "\"HotkeyModifiers\":3,\"DiagnosticSoundDelaySeconds\":1.5}",
                     Encoding.UTF8);
@@ -197,7 +197,7 @@ namespace RhythmAssist
                     BindingFlags.Instance | BindingFlags.NonPublic);
                 FieldInfo waitingField = typeof(LauncherForm).GetField("_waitingForGame",
                     BindingFlags.Instance | BindingFlags.NonPublic);
-                using (var uncheckedForm = new LauncherForm(d, new LauncherConfig(), true))
+                using (var uncheckedForm = new LauncherForm(testDirectory, new LauncherConfig(), true))
                 {
                     uncheckedForm.CreateControl();
                     // OnMessage and _waitingForGame are private, so reflection drives them
@@ -219,9 +219,9 @@ namespace RhythmAssist
                         "{\"event\":\"attached\",\"pid\":456,\"text\":\"connected\"}" });
                     Require(!(bool)waitingField.GetValue(uncheckedForm),
                         "new emulator can reconnect without restarting GUI", checks);
-                    FieldInfo unchecked_exit = typeof(LauncherForm).GetField(
+                    FieldInfo closeOnGameExitField = typeof(LauncherForm).GetField(
                         "_closeOnGameExit", BindingFlags.Instance | BindingFlags.NonPublic);
-                    ((CheckBox)unchecked_exit.GetValue(uncheckedForm)).Checked = true;
+                    ((CheckBox)closeOnGameExitField.GetValue(uncheckedForm)).Checked = true;
                     Require(handler.Load().CloseOnGameExit,
                         "exit checkbox saves immediately", checks);
 
@@ -240,7 +240,7 @@ namespace RhythmAssist
                 }
                 // A form started with CloseOnGameExit already true still needs an attached event
                 // first; an exit with no prior attachment leaves it open.
-                using (var checkedForm = new LauncherForm(d,
+                using (var checkedForm = new LauncherForm(testDirectory,
                     new LauncherConfig { CloseOnGameExit = true }, true))
                 {
                     checkedForm.CreateControl();
@@ -263,24 +263,24 @@ namespace RhythmAssist
                 // fails instead of recursing if anything unexpected is left behind.
                 if (Directory.Exists(moved))
                 {
-                    foreach (string n in new[] { "RhythmAssist.json", "节奏天国 portable.wbfs" })
+                    foreach (string fileName in new[] { "RhythmAssist.json", "节奏天国 portable.wbfs" })
                     {
-                        string p = Path.Combine(moved, n);
-                        if (File.Exists(p)) File.Delete(p);
+                        string path = Path.Combine(moved, fileName);
+                        if (File.Exists(path)) File.Delete(path);
                     }
                     Directory.Delete(moved);
                 }
-                string sp = Path.Combine(d, "节奏天国 portable.wbfs");
-                if (File.Exists(sp)) File.Delete(sp);
-                foreach (string n in new[] { "RhythmAssist.json",
+                string sameRom = Path.Combine(testDirectory, "节奏天国 portable.wbfs");
+                if (File.Exists(sameRom)) File.Delete(sameRom);
+                foreach (string fileName in new[] { "RhythmAssist.json",
                     "RhythmAssist.json.bak", "RhythmAssist.json.tmp" })
                 {
-                    string p = Path.Combine(d, n);
-                    if (File.Exists(p)) File.Delete(p);
+                    string path = Path.Combine(testDirectory, fileName);
+                    if (File.Exists(path)) File.Delete(path);
                 }
                 // Runs on failure as well, so a test that throws part-way still removes the
                 // temporary files.
-                Directory.Delete(d);
+                Directory.Delete(testDirectory);
             }
         }
 
