@@ -110,8 +110,8 @@ sealed class LauncherForm : Form
         var engine = new Process { StartInfo = new ProcessStartInfo(Path.Combine(_directory, "RhythmAssistEngine.exe"),
             ProcessArguments.Quote(Path.GetFullPath(Path.Combine(_directory, _config.RomPath)))) {
             UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8, CreateNoWindow = true } };
-        engine.OutputDataReceived += (_, line) => {
-            if (line.Data != null && IsHandleCreated) BeginInvoke(new Action<string>(OnMessage), line.Data);
+        engine.OutputDataReceived += (_, output) => {
+            if (output.Data != null && IsHandleCreated) BeginInvoke(new Action<string>(OnMessage), output.Data);
         };
         try {
             engine.Start();
